@@ -1,0 +1,31 @@
+namespace Password
+{
+  using System;
+  using System.IO;
+  using System.Text;
+
+  class Program
+  {
+    static void Main(string[] args)
+    {
+      Console.WriteLine("===============================================");
+      Console.WriteLine("     Satin Interface Password Converter");
+      Console.WriteLine("===============================================");
+      Console.WriteLine("");
+
+      if (args.Length != 2)
+      {
+        Console.WriteLine("Usage: password pwd file");
+        Console.WriteLine("   pwd:  double-quoted password string (\"example\")");
+        Console.WriteLine("   file: file name into which the encoded version will be written");
+        return;
+      }
+
+      Encoding encodingUTF8 = Encoding.UTF8;
+      String password = args[0];
+      byte[] passwordBytes = encodingUTF8.GetBytes(password.Trim(new[] { '\"' }));
+      String base64EncodedPassword = Convert.ToBase64String(passwordBytes);
+      File.WriteAllText(args[1], base64EncodedPassword);
+    }
+  }
+}
