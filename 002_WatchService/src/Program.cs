@@ -1,8 +1,9 @@
 /*
  * Entry point that chooses between running under the service manager and acting as a command-line
- * tool. Started interactively, it prints a banner and takes exactly one argument to install the
+ * tool. Started with arguments, it prints a banner and takes exactly one argument to install the
  * service, delete it, or run the interface check in the console; anything else prints usage.
- * Started by the service manager, it hands a Service instance to ServiceBase.Run. Install and
+ * Started with none, as the service manager starts it, it hands a Service instance to
+ * ServiceBase.Run. Install and
  * delete errors are caught and passed to g.WriteLog instead of ending the program.
  */
 using System;
@@ -28,9 +29,9 @@ namespace WatchService
 
 
 
-            // Environment.UserInteractive is false when the service manager launches the process,
-            // which selects the service branch below.
-            if (Environment.UserInteractive)
+            // The service manager (mono-service here) launches the process with no argument, which
+            // selects the service branch below; any argument comes from a user at the console.
+            if (args.Length > 0)
             {
                 PrintHeader();
                 // at the user's console

@@ -1,7 +1,7 @@
 /*
  * Entry point that runs the process as a Windows service when the service control manager starts
- * it, and as a command-line tool otherwise. In the console, exactly one switch selects install,
- * uninstall, start, stop or an in-process console run. The first four need administrator rights
+ * it, with no argument, and as a command-line tool otherwise. In the console, exactly one switch
+ * selects install, uninstall, start, stop or an in-process console run. The first four need administrator rights
  * and relaunch the program elevated when those rights are missing. Install and uninstall go
  * through an AssemblyInstaller over this executable, with its log sent to the same file LogToFile
  * uses. Start and stop go through a ServiceController and poll until the target status is reached,
@@ -22,15 +22,14 @@ namespace Service
     {
         static void Main(string[] args)
         {
-            // UserInteractive is false when the service control manager launches the process, so
-            // the console switches are never parsed in that case.
-            if (!Environment.UserInteractive)
+            // The service control manager (mono-service here) launches the process with no
+            // argument, so the console switches are never parsed in that case.
+            if (args.Length == 0)
                 ServiceBase.Run(new ServiceBase[] { new Service() });
             else
             {
                 PrintHeader();
-                // Any argument count other than one, like an unknown switch, only prints the usage
-                // text.
+                // More than one argument, like an unknown switch, only prints the usage text.
                 if (args.Length != 1)
                     PrintUsage();
                 else

@@ -20,6 +20,8 @@ namespace Service
 
         private StoredData()
         {
+            // Set first, so that Log, which reads the instance, can log the errors found below.
+            _instance = this;
             try
             {
                 string exePath = Assembly.GetExecutingAssembly().Location;

@@ -6,6 +6,7 @@
  * yields 101 for NewFiles and 100 otherwise.
  */
 using System;
+using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -115,7 +116,10 @@ namespace Trigger
                 byte[] request = Encoding.ASCII.GetBytes(
                     string.Concat("SatinInterface|ReportState|", id));
 
-                EndPoint remote = new IPEndPoint(IPAddress.Broadcast, port);
+                // The appSettings key ServiceAddress of Trigger.exe.config names the destination;
+                // without it the request is broadcast.
+                string address = ConfigurationManager.AppSettings["ServiceAddress"];
+                EndPoint remote = new IPEndPoint(address == null ? IPAddress.Broadcast : IPAddress.Parse(address), port);
 
                 socket.SendTo(request, remote);
                 return true;

@@ -17,6 +17,7 @@ namespace Service.InFileCreation
 		{
 			_channel = channel;
 			_report = report;
+			Logging.Log.Report(report);
 
 			// write all to file
 			BeginProcess();

@@ -52,6 +52,7 @@ namespace Service.Logging
         }
         public static void Error(string channel, string error)
         {
+            _errors.AddItem(error);
             if (_logErrors)
                 _instance.WriteError(channel, error, DateTime.Now);
         }
@@ -63,6 +64,11 @@ namespace Service.Logging
         {
             if (_logImportant)
                 _instance.WriteMessage(error, DateTime.Now);
+        }
+
+        public static void Report(string report)
+        {
+            _reports.AddItem(report);
         }
 
         public static ICollection<string> GetAllErrors(bool andForget)

@@ -46,7 +46,7 @@ namespace Service.Channels.Types
 			_address = conf.Get("address", _address);
 			_port = conf.Get("port", _port);
 			_username = conf.Get("username", _username).Trim('"');
-			string str = conf.Get("password").Trim('"');
+			string str = conf.Get("password")?.Trim('"');
 			if (str != null)
 				_password = Encoding.UTF8.GetString(Convert.FromBase64String(str));
 

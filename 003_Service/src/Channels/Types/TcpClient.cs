@@ -128,10 +128,10 @@ namespace Service.Channels.Types
       StopDropTimer();
       _checkSocket.Stop();
       base.OnClosedRemotely(socket);
-      // Blocks this receive callback thread for 30 seconds, then reconnects unless another path
-      // has already produced a connected socket.
-      System.Threading.Thread.Sleep(30000);
-      if(_socket == null || !_socket.Connected)
+      // Blocks this receive callback thread for the reconnect interval, then reconnects unless
+      // another path has already replaced the dropped socket with a connected one.
+      System.Threading.Thread.Sleep((int)_reconnectTimer.Interval);
+      if(_socket == null || _socket == socket || !_socket.Connected)
         Reconnect();
     }
 
