@@ -108,6 +108,15 @@ namespace Tests
             return true;
         }
 
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         /// <summary>Sends one datagram to the service's port; gives the answer, or null.</summary>
         public static string AskService(string message, int timeoutMs = 500)
         {

@@ -12,6 +12,7 @@ namespace Tests
 {
     class InLine
     {
+        public int Number;
         public string Channel, Action, Data;
     }
 
@@ -83,12 +84,16 @@ namespace Tests
             var lines = new List<InLine>();
             foreach (string file in Directory.GetFiles(Files, "in*").OrderBy(f => f))
                 foreach (string line in File.ReadAllLines(file))
-                    lines.Add(new InLine
-                    {
-                        Channel = line.Substring(30, 10).Trim(),
-                        Action = line.Substring(40, 10).Trim(),
-                        Data = line.Length > 100 ? line.Substring(100) : string.Empty,
-                    });
+                    if (line.Length < 100 || !char.IsDigit(line[0]))
+                        lines.Last().Data += "\n" + line; // data that held a line break
+                    else
+                        lines.Add(new InLine
+                        {
+                            Number = int.Parse(line.Substring(0, 9)),
+                            Channel = line.Substring(30, 10).Trim(),
+                            Action = line.Substring(40, 10).Trim(),
+                            Data = line.Substring(100),
+                        });
             return lines;
         }
 
