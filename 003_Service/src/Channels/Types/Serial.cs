@@ -284,6 +284,7 @@ namespace Service.Channels.Types
                 // port opens.
                 SetPinLevels();
                 _port.Open();
+                _pinSetTimer.Start();
                 _portStatus = "open";
             }
         }
