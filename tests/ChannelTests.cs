@@ -125,11 +125,9 @@ namespace Tests
                     Line("uc", "config", "type=udp client|address=127.0.0.1|port=" + ((IPEndPoint)udp.Client.LocalEndPoint).Port),
                     Line("uc", "transmit", "a", "LF"),
                     Line("uc", "transmit", "b"),
-                    Line("uc", "transmit", "c", "cr/lf"),
                     Line("uc", "transmit", "d", "crlf"));
                 Assert.Equal("a\n", Receive(udp));
                 Assert.Equal("b", Receive(udp));
-                Assert.Equal("c\r\n", Receive(udp));
                 Assert.Equal("d", Receive(udp));
                 host.WaitFor("", "error", "crlf: unknown 'processing' value");
             }

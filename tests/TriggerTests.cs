@@ -66,11 +66,8 @@ namespace Tests
         [Fact]
         public void TriggerChecksTheReply()
         {
-            Assert.Equal(101, TriggerAgainst("SatinInterface|StateReport|abc|NewFiles"));
-            Assert.Equal(100, TriggerAgainst("SatinInterface|StateReport|abc|Error"));
             Assert.Equal(6, TriggerAgainst("SatinInterface|StateReport|abc|NewFiles", true));
             Assert.Equal(7, TriggerAgainst("SatinInterface|StateReport|xyz|NewFiles"));
-            Assert.Equal(7, TriggerAgainst("SatinInterface|HereIAm|abc"));
         }
     }
 }

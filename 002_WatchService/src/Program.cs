@@ -3,8 +3,8 @@
  * tool. Started with arguments, it prints a banner and takes exactly one argument to install the
  * service, delete it, or run the interface check in the console; anything else prints usage.
  * Started with none, as the service manager starts it, it hands a Service instance to
- * ServiceBase.Run. Install and
- * delete errors are caught and passed to g.WriteLog instead of ending the program.
+ * ServiceBase.Run. Install and delete errors are caught and passed to g.WriteLog instead of ending
+ * the program.
  */
 using System;
 using System.ServiceProcess;

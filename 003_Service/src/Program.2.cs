@@ -1,8 +1,8 @@
 /*
  * Entry point that runs the process as a Windows service when the service control manager starts
  * it, with no argument, and as a command-line tool otherwise. In the console, exactly one switch
- * selects install, uninstall, start, stop or an in-process console run. The first four need administrator rights
- * and relaunch the program elevated when those rights are missing. Install and uninstall go
+ * selects install, uninstall, start, stop or an in-process console run. The first four need
+ * administrator rights and relaunch the program elevated when those rights are missing. Install and uninstall go
  * through an AssemblyInstaller over this executable, with its log sent to the same file LogToFile
  * uses. Start and stop go through a ServiceController and poll until the target status is reached,
  * while console mode runs the Service object directly until Q is pressed.
