@@ -20,7 +20,6 @@ namespace Tests
     {
         public readonly string Dir, Files;
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
-        readonly List<string> _ini;
         int _outFiles;
         bool _running;
 
@@ -34,12 +33,12 @@ namespace Tests
             Files = Path.Combine(Dir, "Files");
             foreach (string file in new[] { "Service.exe", "NetFwTypeLib.dll" })
                 File.Copy(Programs.Exe("003_Service", file), Path.Combine(Dir, file));
-            _ini = new List<string> { "FilesPath=" + Files };
-            _ini.AddRange(settings);
+            var ini = new List<string> { "FilesPath=" + Files };
+            ini.AddRange(settings);
             foreach (string setting in new[] { "ID=abc", "LogTo=File", "LogLevel=Everything" })
                 if (!settings.Any(s => s.StartsWith(setting.Split('=')[0] + "=")))
-                    _ini.Add(setting);
-            File.WriteAllLines(Path.Combine(Dir, "Service.ini"), _ini);
+                    ini.Add(setting);
+            File.WriteAllLines(Path.Combine(Dir, "Service.ini"), ini);
         }
 
         public string Exe { get { return Path.Combine(Dir, "Service.exe"); } }

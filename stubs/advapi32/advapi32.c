@@ -25,6 +25,7 @@
 #define ERROR_DATABASE_DOES_NOT_EXIST 1065
 #define ERROR_SERVICE_EXISTS 1073
 
+#define SERVICE_WIN32_OWN_PROCESS 0x10
 #define SCM_HANDLE 1
 #define FIRST_SERVICE_HANDLE 0x100
 #define MAX_HANDLES 64
@@ -223,7 +224,7 @@ intptr_t ControlService(intptr_t h, int32_t control, SERVICE_STATUS *status)
         return fail(ERROR_SERVICE_NOT_ACTIVE);
     rec.state = SERVICE_STOPPED;
     memset(status, 0, sizeof *status);
-    status->dwServiceType = 0x10;
+    status->dwServiceType = SERVICE_WIN32_OWN_PROCESS;
     status->dwCurrentState = SERVICE_STOPPED;
     return write_record(&rec);
 }
@@ -237,7 +238,7 @@ int32_t QueryServiceStatusEx(int32_t h, int32_t level, void *buffer, int32_t siz
         return 0;
     if (size < (int32_t)sizeof status)
         return fail(ERROR_INSUFFICIENT_BUFFER);
-    status.dwServiceType = 0x10;
+    status.dwServiceType = SERVICE_WIN32_OWN_PROCESS;
     status.dwCurrentState = rec.state;
     status.dwControlsAccepted = rec.state == SERVICE_RUNNING ? 1 : 0;
     memcpy(buffer, &status, sizeof status);
@@ -256,7 +257,7 @@ int32_t QueryServiceConfig(int32_t h, void *buffer, int32_t size, int32_t *neede
     if (size < *needed)
         return fail(ERROR_INSUFFICIENT_BUFFER);
     memset(config, 0, sizeof *config);
-    config->dwServiceType = 0x10;
+    config->dwServiceType = SERVICE_WIN32_OWN_PROCESS;
     config->dwStartType = rec.start;
     config->dwErrorControl = 1;
     config->lpBinaryPathName = strcpy(strings, rec.path);
