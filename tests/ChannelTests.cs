@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using static Tests.ServiceHost;
@@ -278,6 +279,27 @@ namespace Tests
                 Accept(listener).Close();
                 Accept(listener).Close();
                 listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void AClosedOrRetypedTcpClientOpensNoNewConnection()
+        {
+            using (var host = new ServiceHost("TcpReconnectInterval=2").Start())
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                string tcp = "type=tcp client|address=127.0.0.1|port=" + ((IPEndPoint)listener.LocalEndpoint).Port;
+                host.Send(Line("t1", "config", tcp), Line("t2", "config", tcp));
+                using (Accept(listener))
+                using (Accept(listener))
+                {
+                    host.Send(Line("t1", "config", "type=closed"), Line("t2", "config", "type=udp client|address=127.0.0.1|port=" + Programs.FreePort()));
+                    Thread.Sleep(8000);
+                    Assert.False(listener.Pending(), "a closed tcp client connected again");
+                }
+                listener.Stop();
+                Assert.Contains("Channel t2: closing TCP client", host.Log);
             }
         }
 

@@ -11,13 +11,17 @@ namespace Tests
         [Fact]
         public void BadIniLinesAreLoggedAndTheOtherSettingsKept()
         {
-            using (var host = new ServiceHost("LogTo=File", "LogLevel=Everything", "ID=abc", "ID=def", "this line is bad").Start())
+            using (var host = new ServiceHost("ID=abc", "ID=def", "this line is bad", "LogTo=File", "LogLevel=Everything", "LogFile=own.log").Start())
             {
                 Assert.Equal("SatinInterface|HereIAm|abc", Programs.AskService("SatinInterface|EveryoneRevealYourself"));
-                host.WaitFor("", "error", "line 5: parameter ID is already defined");
-                host.WaitFor("", "error", "line 6 is not in <name>=<value> pattern (this line is bad)");
-                Assert.Contains("parameter ID is already defined", host.Log);
-                Assert.Contains("line 6 is not in <name>=<value> pattern", host.Log);
+                host.WaitFor("", "error", "line 3: parameter ID is already defined");
+                host.WaitFor("", "error", "line 4 is not in <name>=<value> pattern (this line is bad)");
+                // The log settings below the bad lines take effect too.
+                string ownLog = Path.Combine(host.Dir, "own.log");
+                Assert.True(Programs.Eventually(() => File.Exists(ownLog) && File.ReadAllText(ownLog).Contains("Service started successfully")));
+                Assert.Contains("parameter ID is already defined", File.ReadAllText(ownLog));
+                Assert.Contains("line 4 is not in <name>=<value> pattern", File.ReadAllText(ownLog));
+                Assert.False(File.Exists(host.LogFile));
             }
         }
 

@@ -22,6 +22,8 @@ namespace Service
         {
             // Set first, so that Log, which reads the instance, can log the errors found below.
             _instance = this;
+            // Read errors wait until every line is stored, as Log reads its settings on first use.
+            List<string> errors = new List<string>();
             try
             {
                 string exePath = Assembly.GetExecutingAssembly().Location;
@@ -49,11 +51,12 @@ namespace Service
                         if (!_values.ContainsKey(name))
                             _values.Add(name, value);
                         else
-                            Logging.Log.Error(string.Format("Error in {0}, line {1}: parameter {2} is already defined", path, lineNo, name));
+                            errors.Add(string.Format("Error in {0}, line {1}: parameter {2} is already defined", path, lineNo, name));
                     }
                     else
-                        Logging.Log.Error(string.Format("Error in {0}: line {1} is not in <name>=<value> pattern ({2})", path, lineNo, tline));
+                        errors.Add(string.Format("Error in {0}: line {1} is not in <name>=<value> pattern ({2})", path, lineNo, tline));
                 }
+                errors.ForEach(Logging.Log.Error);
             }
             catch (Exception e)
             {

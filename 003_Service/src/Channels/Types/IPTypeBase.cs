@@ -71,7 +71,7 @@ namespace Service.Channels.Types
       return result;
     }
 
-    public void Close()
+    public virtual void Close()
     {
       Log.Message(String.Format("Channel {0}: closing {1}", _channel.Name, _channelType));
       EnsureSocketClosed();

@@ -19,6 +19,7 @@ namespace Service.Channels.Types
     System.Timers.Timer _checkSocket;
     System.Timers.Timer _dropTimer;
     private int _dropAfterMinutes = 0;
+    private bool _closed = false;
 
     public TcpClient(Channel channel) : base(channel, "TCP client")
     {
@@ -120,7 +121,7 @@ namespace Service.Channels.Types
       // the socket is then reopened, since _socket was cleared.
       System.Threading.Thread.Sleep(1000);
       Log.Message(_channel.Name + ": drop interval elapsed; opening");
-      EnsureSocketOpened();
+      Reconnect();
     }
 
     protected override void OnClosedRemotely(Socket socket)
@@ -135,8 +136,20 @@ namespace Service.Channels.Types
         Reconnect();
     }
 
+    public override void Close()
+    {
+      // Once its channel closes it, the client opens no further connection.
+      _closed = true;
+      StopDropTimer();
+      _reconnectTimer.Stop();
+      _checkSocket.Stop();
+      base.Close();
+    }
+
     private void Reconnect()
     {
+      if(_closed)
+        return;
       // Without clearing the reference, EnsureSocketOpened would keep the old unconnected socket.
       _socket = null; //force to open a new socket
       EnsureSocketOpened();
