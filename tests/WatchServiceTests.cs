@@ -140,5 +140,21 @@ namespace Tests
                 ServiceManager.ChangeStartupType("No Such Service", ServiceStartupType.SERVICE_DISABLED));
             Assert.Equal(1060, error.NativeErrorCode);
         }
+
+        [Fact]
+        public void StartStopAndFailedCallsReleaseTheirHandles()
+        {
+            Environment.SetEnvironmentVariable("SATIN_SCM_DIR", _records);
+            AddRecord("Satin Test", "Stopped");
+            // More calls than the stand-in has handles.
+            for (int i = 0; i < 70; i++)
+            {
+                ServiceManager.ServiceControl("Satin Test", "Start");
+                ServiceManager.ServiceControl("Satin Test", "Stop");
+                Assert.Equal(1060, Assert.Throws<System.ComponentModel.Win32Exception>(() =>
+                    ServiceManager.ChangeStartupType("No Such Service", ServiceStartupType.SERVICE_DISABLED)).NativeErrorCode);
+            }
+            Assert.Equal("Stopped", ServiceManager.GetServiceStatus("Satin Test"));
+        }
     }
 }

@@ -6,7 +6,7 @@
  * exception. Status and configuration queries have the API write into a 4096-byte unmanaged
  * buffer, which is then marshalled into the structs declared here. The enums carry the native
  * constant values so they can be passed straight to the API, and failure codes come from
- * GetLastError.
+ * GetLastError, which reads the code the runtime saved after the failing call.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -279,7 +279,7 @@ namespace WatchService
             /// Returns the new service handle, or zero on failure; lpdwTagId is passed as the
             /// integer 0 so no load-order tag is requested.
             /// </summary>
-            [DllImport("advapi32.dll")]
+            [DllImport("advapi32.dll", SetLastError = true)]
             static extern IntPtr CreateService(IntPtr SC_HANDLE, string lpSvcName, string lpDisplayName,
             ServiceAccessRights dwDesiredAccess, ServiceType dwServiceType, ServiceStartupType dwStartType,
             ServiceErrorControl dwErrorControl, string lpPathName, string lpLoadOrderGroup, int lpdwTagId,
@@ -290,7 +290,7 @@ namespace WatchService
             /// The native BOOL result comes back in an IntPtr and is tested by casting it to int
             /// and comparing with zero.
             /// </summary>
-            [DllImport("advapi32.dll")]
+            [DllImport("advapi32.dll", SetLastError = true)]
             static extern IntPtr ControlService(IntPtr hService, ControlCodes dwControl, [MarshalAs(UnmanagedType.Struct)] ref SERVICE_STATUS ServiceStatus);
             #endregion
             #region StartService
@@ -298,34 +298,37 @@ namespace WatchService
             /// Same zero-means-failure convention as ControlService; no argument vector is ever
             /// passed.
             /// </summary>
-            [DllImport("advapi32.dll")]
+            [DllImport("advapi32.dll", SetLastError = true)]
             static extern IntPtr StartService(IntPtr hService, int dwNumServiceArgs, string lpServiceArgVectors);
             #endregion
             #region GetLastError
             
             /// <summary>
             /// Called directly after each failing call so its code is taken before later calls such
-            /// as CloseServiceHandle can change it.
+            /// as CloseServiceHandle can change it; the runtime saved it for each import declared
+            /// with SetLastError.
             /// </summary>
-            [DllImport("kernel32.dll")]
-            static extern Int32 GetLastError();
+            static Int32 GetLastError()
+            {
+                return Marshal.GetLastWin32Error();
+            }
             #endregion
             #region OpenSCManager
              /// <summary>
-             /// Handles from OpenSCManager and OpenService are declared as Int32 and zero signals
+             /// Handles from OpenSCManager and OpenService are pointer-sized and zero signals
              /// failure; passing null for both names opens the active service database on the local
              /// machine.
              /// </summary>
-             [DllImport("advapi32.dll")]
-            static extern Int32 OpenSCManager(string machineName, string databaseName, ServiceControlAccessRights desiredAccess);
+             [DllImport("advapi32.dll", SetLastError = true)]
+            static extern IntPtr OpenSCManager(string machineName, string databaseName, ServiceControlAccessRights desiredAccess);
             #endregion
             #region CloseServiceHandle
             [DllImport("advapi32.dll")]
-            static extern Int32 CloseServiceHandle(Int32 hSCObject);
+            static extern Int32 CloseServiceHandle(IntPtr hSCObject);
             #endregion
             #region OpenService
-            [DllImport("advapi32.dll")]
-            static extern Int32 OpenService(Int32 hSCManager, string serviceName, ServiceAccessRights desiredAccess);
+            [DllImport("advapi32.dll", SetLastError = true)]
+            static extern IntPtr OpenService(IntPtr hSCManager, string serviceName, ServiceAccessRights desiredAccess);
             #endregion
             #region GetServiceStatus
 
@@ -333,17 +336,17 @@ namespace WatchService
             /// Writes the status into lpBuffer; pcbBytesNeeded reports the size required if
             /// cbBufSize is too small.
             /// </summary>
-            [DllImport("advapi32.dll")]
-            static extern Int32 QueryServiceStatusEx(Int32 hService, SC_STATUS_TYPE InfoLevel, IntPtr lpBuffer, Int32 cbBufSize, out int pcbBytesNeeded);
+            [DllImport("advapi32.dll", SetLastError = true)]
+            static extern Int32 QueryServiceStatusEx(IntPtr hService, SC_STATUS_TYPE InfoLevel, IntPtr lpBuffer, Int32 cbBufSize, out int pcbBytesNeeded);
             #endregion
             #region ChangeServiceConfig
             /// <summary>
             /// Null strings and the NO_CHANGE constants leave those settings as they are, so a
             /// caller can alter a single property.
             /// </summary>
-            [DllImport("advapi32.dll")]
+            [DllImport("advapi32.dll", SetLastError = true)]
             static extern Int32 ChangeServiceConfig(
-                                Int32 hService,
+                                IntPtr hService,
                                 ServiceType dwServiceType,
                                 ServiceStartupType dwStartType,
                                 ServiceErrorControl dwErrorControl,
@@ -361,8 +364,8 @@ namespace WatchService
             /// Writes QUERY_SERVICE_CONFIG plus its strings into lpServiceConfig; a buffer smaller
             /// than pcbBytesNeeded makes it return zero.
             /// </summary>
-            [DllImport("advapi32.dll")]
-            static extern Int32 QueryServiceConfig(Int32 hService, IntPtr lpServiceConfig, Int32 cbBufSize, out int pcbBytesNeeded);
+            [DllImport("advapi32.dll", SetLastError = true)]
+            static extern Int32 QueryServiceConfig(IntPtr hService, IntPtr lpServiceConfig, Int32 cbBufSize, out int pcbBytesNeeded);
 
             #endregion
             #region ChangeServiceConfig2
@@ -383,7 +386,7 @@ namespace WatchService
             /// Marks the service for deletion; the entry is removed once the service has stopped
             /// and all handles to it are closed.
             /// </summary>
-            [DllImport("advapi32.dll")]
+            [DllImport("advapi32.dll", SetLastError = true)]
             public static extern bool DeleteService(IntPtr hService);
             #endregion
 
@@ -409,16 +412,18 @@ namespace WatchService
         {
             // Connect rights are enough on the database; the change right is requested on the
             // service handle below.
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Exception(string.Format("Unable to open Service Control Manager. GetLastError returned {0}", GetLastError().ToString()));
             }
 
-            int serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_CHANGE_CONFIG);
-            if (serviceHandle == 0)
+            IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_CHANGE_CONFIG);
+            if (serviceHandle == IntPtr.Zero)
             {
-                throw new Win32Exception(GetLastError());
+                int openError = GetLastError();
+                CloseServiceHandle(databaseHandle);
+                throw new Win32Exception(openError);
             }
 
             // Every argument except startupType is null, zero or NO_CHANGE, so only the start type
@@ -449,17 +454,17 @@ namespace WatchService
         /// </summary>
         public static string GetStartupType(string serviceName)
         {
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
 
             // If the service cannot be opened (not installed, or access refused) nothing is
             // thrown: only the database handle is closed and the text Stopped is returned.
-            int serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_CONFIG);
+            IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_CONFIG);
             int errorCode;
-            if (serviceHandle == 0)
+            if (serviceHandle == IntPtr.Zero)
             {
                 errorCode = GetLastError();
                 CloseServiceHandle(databaseHandle);
@@ -595,17 +600,17 @@ namespace WatchService
         /// </summary>
         public static SERVICE_STATUS_PROCESS GetServiceStatusStruct(string serviceName)
         {
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
 
             // Only query-status rights are requested, so callers need no start or stop permission
             // to read the state.
-            int serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_STATUS);
+            IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_STATUS);
             int errorCode;
-            if (serviceHandle == 0)
+            if (serviceHandle == IntPtr.Zero)
             {
                 errorCode = GetLastError();
                 CloseServiceHandle(databaseHandle);
@@ -651,22 +656,24 @@ namespace WatchService
         {
            // Start by opening the service manager (pass a nul as the machine name, to specify a local machine
 
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CONNECT);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
 
             // Now get the handle to the specific service that we want
 
-             int serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_STATUS | ServiceAccessRights.SERVICE_START | ServiceAccessRights.SERVICE_STOP );
+             IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_STATUS | ServiceAccessRights.SERVICE_START | ServiceAccessRights.SERVICE_STOP );
             // One handle carrying query, start and stop rights covers both branches below.
-            if (serviceHandle == 0)
+            int status;
+            if (serviceHandle == IntPtr.Zero)
             {
-                 throw new Win32Exception(GetLastError());
+                 status = GetLastError();
+                 CloseServiceHandle(databaseHandle);
+                 throw new Win32Exception(status);
             }
 
-            int status;
             if (ServiceControlType == "Start")
             {
                 // StartService does not wait for the service to report Running; a service that is
@@ -677,11 +684,13 @@ namespace WatchService
                 {
                     status = GetLastError();
                     CloseServiceHandle(serviceHandle);
+                    CloseServiceHandle(databaseHandle);
                     throw new Win32Exception(status);
                 }
                 else
                 {
                     CloseServiceHandle(serviceHandle);
+                    CloseServiceHandle(databaseHandle);
                 }
             }
             else if (ServiceControlType == "Stop")
@@ -694,11 +703,13 @@ namespace WatchService
                 {
                     status = GetLastError();
                     CloseServiceHandle(serviceHandle);
+                    CloseServiceHandle(databaseHandle);
                     throw new Win32Exception(status);
                 }
                 else
                 {
                     CloseServiceHandle(serviceHandle);
+                    CloseServiceHandle(databaseHandle);
                 }
             }
             // Always 0 when it returns at all; failures are reported only by exception.
@@ -714,8 +725,8 @@ namespace WatchService
         {
             // SC_MANAGER_CREATE_SERVICE is the right CreateService requires on the database
             // handle.
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CREATE_SERVICE);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_CREATE_SERVICE);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
@@ -726,25 +737,27 @@ namespace WatchService
                                                 ServiceType.SERVICE_WIN32_OWN_PROCESS, ServiceStartupType.SERVICE_AUTO_START,
                                                 ServiceErrorControl.SERVICE_ERROR_NORMAL, path,
                                                 null, 0, null, null, null);
-            if ((int)serviceHandle != 0) // Service CreateService tasks Success
+            if (serviceHandle != IntPtr.Zero) // Service CreateService tasks Success
             {
-                
+                CloseServiceHandle(serviceHandle); // close service handle
+                CloseServiceHandle(databaseHandle);
+
                 // serviceDescription and ServiceControl each open the service again by name, so
-                // they can run while the creation handle is still open; an exception from the
-                // start reaches the caller after the service has already been registered.
+                // the handles above are closed first; an exception from the start reaches the
+                // caller after the service has already been registered.
                 serviceDescription(serviceName, Description);
 
 
                 ServiceControl(serviceName, "Start");
-
-                CloseServiceHandle((int)serviceHandle); // close service handle
              
             }
             else
             {
                 // A service that already exists under this name makes CreateService fail and is
                 // reported here.
-                throw new Win32Exception(GetLastError());
+                int createError = GetLastError();
+                CloseServiceHandle(databaseHandle);
+                throw new Win32Exception(createError);
             }
              return 0;
         }
@@ -761,19 +774,19 @@ namespace WatchService
 
             SERVICE_DESCRIPTION sd;
             // Open the Service manager ..
-            int databaseHandle = OpenSCManager(null, null, (ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS));
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, (ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS));
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
             // Now get the service that we want to update .
-            int serviceHandle   = OpenService (databaseHandle, serviceName, ServiceAccessRights.SERVICE_ALL_ACCESS);
-            if (serviceHandle == 0 )
+            IntPtr serviceHandle   = OpenService (databaseHandle, serviceName, ServiceAccessRights.SERVICE_ALL_ACCESS);
+            if (serviceHandle == IntPtr.Zero)
             {
                 // The error code is read before the close call so it reflects the failed
                 // OpenService.
                 int st = GetLastError();
-                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(databaseHandle);
                 throw new Win32Exception(st);
             }
 
@@ -799,7 +812,7 @@ namespace WatchService
         #region uninstallService
         /// <summary>
         /// Stops the service if possible, waits two seconds, then marks it for deletion; errors
-        /// opening the database or the service are thrown.
+        /// opening the database or the service, or deleting it, are thrown.
         /// </summary>
         public static int uninstallService(string serviceName)
         {
@@ -815,19 +828,29 @@ namespace WatchService
             // without waiting for the service to finish stopping.
             Thread.Sleep(2000);
  
-            int databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS);
-            if (databaseHandle == 0)
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS);
+            if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
             }
             // SERVICE_ALL_ACCESS includes the DELETE right that DeleteService needs.
-            int serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_ALL_ACCESS);
-            if (serviceHandle == 0)
-                throw new Win32Exception(GetLastError());
+            IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_ALL_ACCESS);
+            int errorCode;
+            if (serviceHandle == IntPtr.Zero)
+            {
+                errorCode = GetLastError();
+                CloseServiceHandle(databaseHandle);
+                throw new Win32Exception(errorCode);
+            }
 
-            // Deletion completes once the service has stopped and its open handles are closed.
+            // Deletion completes once the service has stopped and its open handles are closed; a
+            // refused deletion is thrown like the errors above.
             bool isDel = DeleteService((IntPtr)serviceHandle);
+            errorCode = isDel ? 0 : GetLastError();
             CloseServiceHandle(serviceHandle);
+            CloseServiceHandle(databaseHandle);
+            if (!isDel)
+                throw new Win32Exception(errorCode);
             return 0;
         }
 

@@ -1,13 +1,16 @@
 /*
  * Stand-in for the Windows service control manager, which these machines lack. It exports the
- * advapi32.dll and kernel32.dll functions that WatchService's ServiceManager imports, with the
- * argument and struct layouts ServiceManager declares, and keeps one plain text record per service
+ * advapi32.dll functions that WatchService's ServiceManager imports, with the argument and struct
+ * layouts ServiceManager declares, and keeps one plain text record per service
  * in the folder that the environment variable SATIN_SCM_DIR names: a file named after the service,
  * holding name=, state= (Stopped, Running, ...), start= (0 boot, 1 system, 2 auto, 3 manual,
  * 4 disabled), path= and description= lines. It starts and stops no process: starting or stopping
- * a service only changes its recorded state. The build compiles it as libadvapi32.so and links
- * libkernel32.so to the same file, so that GetLastError reads the error the last call set.
+ * a service only changes its recorded state. The build compiles it as libadvapi32.so. A failing
+ * call leaves its error code in errno, where the runtime reads it for an import declared with
+ * SetLastError. Database and service handles are pointer-sized, above the 32-bit range as a 64-bit
+ * service manager's are, and come from one table of MAX_HANDLES until they are closed.
  */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -26,8 +29,7 @@
 #define ERROR_SERVICE_EXISTS 1073
 
 #define SERVICE_WIN32_OWN_PROCESS 0x10
-#define SCM_HANDLE 1
-#define FIRST_SERVICE_HANDLE 0x100
+#define FIRST_HANDLE ((intptr_t)1 << 32)
 #define MAX_HANDLES 64
 #define SERVICE_STOPPED 1
 #define SERVICE_RUNNING 4
@@ -62,12 +64,12 @@ typedef struct {
 static const char *state_names[] = { "", "Stopped", "Start Pending", "Stop Pending", "Running",
                                      "Continue Pending", "Pause Pending", "Paused" };
 
-static int last_error = 0;
 static char open_services[MAX_HANDLES][256];
+static int open_databases[MAX_HANDLES];
 
 static int fail(int error)
 {
-    last_error = error;
+    errno = error;
     return 0;
 }
 
@@ -121,55 +123,65 @@ static int write_record(const Record *rec)
     return 1;
 }
 
-static int open_handle(const char *name)
+/* A handle for the service of that name, or for the database when name is NULL. */
+static intptr_t open_handle(const char *name)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
-        if (open_services[i][0] == '\0') {
-            snprintf(open_services[i], sizeof open_services[i], "%s", name);
-            return FIRST_SERVICE_HANDLE + i;
+        if (open_services[i][0] == '\0' && !open_databases[i]) {
+            if (name == NULL)
+                open_databases[i] = 1;
+            else
+                snprintf(open_services[i], sizeof open_services[i], "%s", name);
+            return FIRST_HANDLE + i;
         }
     return fail(ERROR_INVALID_HANDLE);
+}
+
+/* The table slot of handle h, or -1. */
+static int slot(intptr_t h)
+{
+    intptr_t i = h - FIRST_HANDLE;
+    return i >= 0 && i < MAX_HANDLES ? (int)i : -1;
+}
+
+static int is_database(intptr_t h)
+{
+    return slot(h) >= 0 && open_databases[slot(h)];
 }
 
 /* Reads the record of the service that handle h was opened for. */
 static int record_of(intptr_t h, Record *rec)
 {
-    intptr_t i = h - FIRST_SERVICE_HANDLE;
-    if (i < 0 || i >= MAX_HANDLES || open_services[i][0] == '\0')
+    int i = slot(h);
+    if (i < 0 || open_services[i][0] == '\0')
         return fail(ERROR_INVALID_HANDLE);
     if (!read_record(open_services[i], rec))
         return fail(ERROR_SERVICE_DOES_NOT_EXIST);
     return 1;
 }
 
-int32_t GetLastError(void)
+intptr_t OpenSCManager(const char *machine, const char *database, int32_t access)
 {
-    return last_error;
+    return getenv("SATIN_SCM_DIR") == NULL ? fail(ERROR_DATABASE_DOES_NOT_EXIST) : open_handle(NULL);
 }
 
-int32_t OpenSCManager(const char *machine, const char *database, int32_t access)
-{
-    return getenv("SATIN_SCM_DIR") == NULL ? fail(ERROR_DATABASE_DOES_NOT_EXIST) : SCM_HANDLE;
-}
-
-int32_t OpenService(int32_t scm, const char *name, int32_t access)
+intptr_t OpenService(intptr_t scm, const char *name, int32_t access)
 {
     Record rec;
-    if (scm != SCM_HANDLE)
+    if (!is_database(scm))
         return fail(ERROR_INVALID_HANDLE);
     if (!read_record(name, &rec))
         return fail(ERROR_SERVICE_DOES_NOT_EXIST);
     return open_handle(name);
 }
 
-int32_t CloseServiceHandle(int32_t h)
+int32_t CloseServiceHandle(intptr_t h)
 {
-    intptr_t i = h - FIRST_SERVICE_HANDLE;
-    if (h == SCM_HANDLE)
-        return 1;
-    if (i < 0 || i >= MAX_HANDLES || open_services[i][0] == '\0')
+    int i = slot(h);
+    if (i < 0 || (open_services[i][0] == '\0' && !open_databases[i]))
         return fail(ERROR_INVALID_HANDLE);
     open_services[i][0] = '\0';
+    open_databases[i] = 0;
     return 1;
 }
 
@@ -179,7 +191,7 @@ intptr_t CreateService(intptr_t scm, const char *name, const char *display, int3
                        const char *start_name, const char *password)
 {
     Record rec;
-    if (scm != SCM_HANDLE)
+    if (!is_database(scm))
         return fail(ERROR_INVALID_HANDLE);
     if (name == NULL)
         return fail(ERROR_INVALID_PARAMETER);
@@ -229,7 +241,7 @@ intptr_t ControlService(intptr_t h, int32_t control, SERVICE_STATUS *status)
     return write_record(&rec);
 }
 
-int32_t QueryServiceStatusEx(int32_t h, int32_t level, void *buffer, int32_t size, int32_t *needed)
+int32_t QueryServiceStatusEx(intptr_t h, int32_t level, void *buffer, int32_t size, int32_t *needed)
 {
     Record rec;
     SERVICE_STATUS_PROCESS status = { 0 };
@@ -246,7 +258,7 @@ int32_t QueryServiceStatusEx(int32_t h, int32_t level, void *buffer, int32_t siz
 }
 
 /* Writes the fixed part at the start of the buffer and the strings it points to after it. */
-int32_t QueryServiceConfig(int32_t h, void *buffer, int32_t size, int32_t *needed)
+int32_t QueryServiceConfig(intptr_t h, void *buffer, int32_t size, int32_t *needed)
 {
     Record rec;
     QUERY_SERVICE_CONFIG *config = buffer;
@@ -267,7 +279,7 @@ int32_t QueryServiceConfig(int32_t h, void *buffer, int32_t size, int32_t *neede
     return 1;
 }
 
-int32_t ChangeServiceConfig(int32_t h, uint32_t type, uint32_t start, uint32_t error_control,
+int32_t ChangeServiceConfig(intptr_t h, uint32_t type, uint32_t start, uint32_t error_control,
                             const char *path, const char *group, void *tag,
                             const char *dependencies, const char *start_name,
                             const char *password, const char *display)
