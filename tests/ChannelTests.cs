@@ -68,9 +68,13 @@ namespace Tests
                 }
                 Assert.Contains("<port>" + port + "</port>", ConfFile(host, "us"));
 
-                host.Send(Line("us", "config", "type=closed"), Line("us", "status"));
+                host.Send(Line("us", "config", "type=closed"), Line("ts", "config", "type=closed"),
+                    Line("t2", "config", "type=tcp server|port=" + port), Line("us", "status"));
                 host.WaitFor("", "status", "Satin Interface service is active. 8 opened channels");
                 Assert.Null(ConfFile(host, "us"));
+                using (var client = new TcpClient("127.0.0.1", int.Parse(port)))
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("again\r"), 0, 6);
+                host.WaitFor("t2", "received", "again");
             }
         }
 
@@ -209,7 +213,9 @@ namespace Tests
                     Line("ser", "config", "type=serial|port=/dev/ttyS77|speed=fast|parity=E|databits=7|stopbits=3|protocol=basic"),
                     Line("ser", "status"),
                     Line("ser", "transmit", "x", "cr"),
-                    Line("sp", "config", "type=serial|protocol=morse"));
+                    Line("sp", "config", "type=serial|protocol=morse"),
+                    Line("sp", "config", "type=closed"),
+                    Line("", "status"));
                 host.WaitFor("ser", "error", "fast: speed (baud rate) value is not a number");
                 host.WaitFor("ser", "error", "3: unrecognized stop bits value");
                 string status = host.WaitFor("ser", "status").Data;
@@ -218,6 +224,8 @@ namespace Tests
                 host.WaitFor("ser", "error", "Error writing to channel ser, serial port /dev/ttyS77");
                 host.WaitFor("sp", "error", "No port name in channel sp");
                 host.WaitFor("sp", "error", "morse: unrecognized protocol name");
+                host.WaitFor("", "status");
+                Assert.DoesNotContain(host.InLines(), l => l.Data.Contains("NullReferenceException"));
             }
         }
 
@@ -279,6 +287,20 @@ namespace Tests
                 Accept(listener).Close();
                 Accept(listener).Close();
                 listener.Stop();
+
+                // A client that connected at once, whose peer resets each connection.
+                var resetting = new TcpListener(IPAddress.Loopback, 0);
+                resetting.Start();
+                host.Send(Line("t2", "config", "type=tcp client|address=127.0.0.1|port=" + ((IPEndPoint)resetting.LocalEndpoint).Port));
+                for (int i = 0; i < 2; i++)
+                {
+                    var connection = Accept(resetting);
+                    Thread.Sleep(500); // until the client waits for data
+                    connection.Client.LingerState = new LingerOption(true, 0);
+                    connection.Client.Close();
+                }
+                Accept(resetting).Close();
+                resetting.Stop();
             }
         }
 

@@ -51,6 +51,9 @@ namespace Tests
             basic.Receive(new byte[] { 0x02, 0x4B, 0x03, 0x4B }, 4);
             Assert.Equal(new[] { "HI", "K" }, _received);
             Assert.Equal(2, _sent.Count);
+            // A check byte that equals ACK is still the check byte.
+            basic.Receive(new byte[] { 0x02, 0x41, 0x44, 0x03, 0x06, 0x02, 0x4C, 0x03, 0x4F }, 9);
+            Assert.Equal(new[] { "HI", "K", "AD", "L" }, _received);
         }
     }
 }

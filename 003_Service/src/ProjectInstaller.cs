@@ -73,7 +73,7 @@ namespace Service
             public String lpRebootMsg;
             public String lpCommand;
             public Int32 cActions;
-            public Int32 lpsaActions;
+            public IntPtr lpsaActions;
         }
 
         private ServiceProcessInstaller serviceProcessInstaller1;
@@ -133,10 +133,16 @@ namespace Service
         public static extern Boolean UnlockServiceDatabase(
         IntPtr hSCManager);
 
-        [DllImport("kernel32.dll")]
-        public static extern Int32 GetLastError();
+        /// <summary>
+        /// The error code of the last failing call declared with SetLastError, as the runtime saved
+        /// it before any later call could overwrite it.
+        /// </summary>
+        public static Int32 GetLastError()
+        {
+            return Marshal.GetLastWin32Error();
+        }
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern Boolean AdjustTokenPrivileges(
         IntPtr TokenHandle,
         Boolean DisableAllPrivileges,
@@ -289,7 +295,7 @@ namespace Service
 
                 // A zero handle means the call failed; each failure is logged and ends the method
                 // without throwing.
-                if (hSCManager.ToInt32() <= 0)
+                if (hSCManager == IntPtr.Zero)
                 {
                     Context.LogMessage("Failed to Open Service Control Manager");
                     return;
@@ -297,7 +303,7 @@ namespace Service
 
                 hLock = LockServiceDatabase(hSCManager);
 
-                if (hLock.ToInt32() <= 0)
+                if (hLock == IntPtr.Zero)
                 {
                     Context.LogMessage("Failed to Lock Service Database for Write");
                     return;
@@ -305,7 +311,7 @@ namespace Service
 
                 hService = OpenService(hSCManager, ServiceName, SERVICE_ALL_ACCESS);
 
-                if (hService.ToInt32() <= 0)
+                if (hService == IntPtr.Zero)
                 {
                     Context.LogMessage("Failed to Open Service");
                     return;
@@ -344,10 +350,10 @@ namespace Service
                 sfa.lpRebootMsg = "Rebooting computer because of " +
                 ServiceName + " failure";
                 // Message to broadcast on restart
-                sfa.lpsaActions = tmpPtrSAActions.ToInt32();            // Pointer to actions in unmanaged memory
+                sfa.lpsaActions = tmpPtrSAActions;                      // Pointer to actions in unmanaged memory
 
-                // An access-denied failure is raised as an exception, so the catch below logs it
-                // in place of the success message.
+                // A failure is raised as an exception, access denied under its own message, so the
+                // catch below logs it in place of the success message.
                 Boolean bSuccess = ChangeServiceFailureActions(hService, SERVICE_CONFIG_FAILURE_ACTIONS, ref sfa);
 
                 if (bSuccess == false)
@@ -357,6 +363,7 @@ namespace Service
                     {
                         throw new Exception("Access Denied while setting Failure Actions");
                     }
+                    throw new Win32Exception(iLastError);
                 }
                 // Freed here on the normal path and cleared, so the finally block does not free it
                 // a second time.

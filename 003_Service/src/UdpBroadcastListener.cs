@@ -51,8 +51,8 @@ namespace Service
         }
 
         /// <summary>
-        /// Completion callback; the listener comes from AsyncState. A new receive starts whether
-        /// handling succeeded or threw, so the loop survives a bad datagram.
+        /// Completion callback; the listener comes from AsyncState. While listening, a new receive
+        /// starts whether handling succeeded or threw, so the loop survives a bad datagram.
         /// </summary>
         private static void OnIncoming(IAsyncResult result)
         {
@@ -69,7 +69,8 @@ namespace Service
             {
                 Log.Error(e);
             }
-            listener.BeginListen();
+            if (listener._listening)
+                listener.BeginListen();
         }
 
         /// <summary>

@@ -87,7 +87,6 @@ namespace Service
           _tasks.Pop().Execute();
       }
       while (true);
-      _wakeUpNeo.Close();
     }
 
     public void Start()
@@ -109,7 +108,11 @@ namespace Service
       // Waits up to 10 seconds for the loop to exit; only then does it abort the thread and wait
       // up to another 10 seconds.
       if (_thread.Join(10000))
+      {
         Log.Message("Working thread stopped successfully");
+        // Closed only here, after Stop's own Set, which would throw on a closed handle.
+        _wakeUpNeo.Close();
+      }
       else
       {
         Log.Error("Unable to softly shutdown working thread, trying to abort it...");

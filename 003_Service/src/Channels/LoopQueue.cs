@@ -20,18 +20,19 @@ namespace Service.Channels
         }
 
         /// <summary>
-        /// The full check runs after an item is stored and the index advanced. With capacity 4 on
-        /// an empty queue, the fourth pushed item throws.
+        /// The full check runs before an item is stored, so a full queue keeps its items. With
+        /// capacity 4 on an empty queue, the fourth pushed item throws and the first three stay.
         /// </summary>
         public void Push(IEnumerable<T> data)
         {
             foreach (T datum in data)
             {
-                _buffer[_nextPos] = datum;
-                NextIndex(ref _nextPos);
-                if (_nextPos == _startPos)
+                int next = _nextPos;
+                NextIndex(ref next);
+                if (next == _startPos)
                     throw new Exception("Loop Queue overrun");
-                    
+                _buffer[_nextPos] = datum;
+                _nextPos = next;
             }
         }
 
@@ -47,9 +48,9 @@ namespace Service.Channels
             T[] ret = new T[count];
             for(int i=0; i<count; i++)
             {
+                Debug.Assert(_startPos != _nextPos);
                 ret[i] = _buffer[_startPos];
                 NextIndex(ref _startPos);
-                Debug.Assert(_startPos != _nextPos);
             }
             return ret;
         }

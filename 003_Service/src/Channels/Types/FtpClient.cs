@@ -159,11 +159,13 @@ namespace Service.Channels.Types
 				FtpWebRequest request = WebRequest.Create(_uri) as FtpWebRequest;
 				SetBasicParams(request);
 				AddFile(request);
-				FtpWebResponse response = request.GetResponse() as FtpWebResponse;
-				if (response.StatusCode == FtpStatusCode.ClosingData)
-					OnSuccess();
-				else
-					OnFailure(response.StatusDescription);
+				using (FtpWebResponse response = request.GetResponse() as FtpWebResponse)
+				{
+					if (response.StatusCode == FtpStatusCode.ClosingData)
+						OnSuccess();
+					else
+						OnFailure(response.StatusDescription);
+				}
 			}
 			catch (Exception e)
 			{
@@ -252,11 +254,13 @@ namespace Service.Channels.Types
 				Log.Message(string.Format("Channel {0} as ftp client: receiving file {1}", _channelName, _file));
 				FtpWebRequest request = WebRequest.Create(_uri) as FtpWebRequest;
 				SetBasicParams(request);
-				FtpWebResponse response = request.GetResponse() as FtpWebResponse;
-				if (response.StatusCode == FtpStatusCode.OpeningData)
-					OnSuccess(response);
-				else
-					OnFailure(response.StatusDescription);
+				using (FtpWebResponse response = request.GetResponse() as FtpWebResponse)
+				{
+					if (response.StatusCode == FtpStatusCode.OpeningData)
+						OnSuccess(response);
+					else
+						OnFailure(response.StatusDescription);
+				}
 			}
 			catch (Exception e)
 			{

@@ -100,9 +100,21 @@ namespace Service.Channels.Types
     private void SendOutToSocket(byte[] data)
     {
       EnsureSocketOpened();
-      // No completion callback is passed. The destination is resolved through RemoteHost again on
-      // every send.
-      _socket.BeginSendTo(data, 0, data.Length, SocketFlags.None, RemoteHost, null, null);
+      // The completion callback logs a failed send. The destination is resolved through RemoteHost
+      // again on every send.
+      _socket.BeginSendTo(data, 0, data.Length, SocketFlags.None, RemoteHost, OnSent, _socket);
+    }
+
+    private void OnSent(IAsyncResult result)
+    {
+      try
+      {
+        ((Socket)result.AsyncState).EndSendTo(result);
+      }
+      catch(Exception ex)
+      {
+        Log.Error(_channel.Name, String.Format("Channel {0} as {1}: error sending data to {2}:{3}, {4}", _channel.Name, _channelType, _address, _port, ex.Message));
+      }
     }
 
     protected EndPoint RemoteHost

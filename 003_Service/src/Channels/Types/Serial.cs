@@ -233,10 +233,10 @@ namespace Service.Channels.Types
         }
 
         /// <summary>
-        /// Runs on a SerialPort event thread. It reads exactly the byte count available at that
-        /// moment and feeds it to the protocol. Holding the lock keeps a concurrent Configure from
-        /// disposing _port mid-read, and exceptions are logged so they never leave the event
-        /// thread.
+        /// Runs on a SerialPort event thread. It reads up to the byte count available at that
+        /// moment and feeds the bytes actually read to the protocol. Holding the lock keeps a
+        /// concurrent Configure from disposing _port mid-read, and exceptions are logged so they
+        /// never leave the event thread.
         /// </summary>
         private void Port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -247,7 +247,7 @@ namespace Service.Channels.Types
                     RegisterActivity();
                     int bytesRead = _port.BytesToRead;
                     byte[] content = new byte[bytesRead];
-                    _port.Read(content, 0, bytesRead);
+                    bytesRead = _port.Read(content, 0, bytesRead);
                     _protocol.Receive(content, bytesRead);
                     Log.Message(string.Format("Channel {0} as serial port {1}: received {2} bytes", _channel.Name, _portName, bytesRead));
                 }
@@ -312,18 +312,19 @@ namespace Service.Channels.Types
         }
 
         /// <summary>
-        /// The port is shut before the protocol, so no received data reaches a closed protocol.
+        /// The port is shut before the protocol, so no received data reaches a closed protocol; a
+        /// channel that never got a protocol has none to close.
         /// </summary>
         public void Close()
         {
             Log.Message(string.Format("Channel {0}: closing serial port {1}", _channel.Name, _portName ?? "undefined"));
             ClosePort();
-            _protocol.Close();
+            _protocol?.Close();
         }
 
         private void Port_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
-            Log.Error(_channel.Name, string.Format("Error in channel {0}, serial port {1}: {2}", _channel.Name, _portName, e.ToString()));
+            Log.Error(_channel.Name, string.Format("Error in channel {0}, serial port {1}: {2}", _channel.Name, _portName, e.EventType));
         }
 
         /// <summary>
@@ -373,7 +374,9 @@ namespace Service.Channels.Types
                     Log.Message(string.Format("Channel {0} as serial port {1}: sending {2} bytes", _channel.Name, _portName, data.Length));
                     try
                     {
-                        if (!_port.IsOpen)
+                        if (_port == null)
+                            OpenPort();
+                        else if (!_port.IsOpen)
                             _port.Open();
 
                         _protocol.Send(data);

@@ -2,9 +2,9 @@
  * Keeps an outgoing TCP connection alive with three timers. A reconnect timer starts when a
  * connect attempt fails. A check timer, at half that interval, reconnects once it sees the socket
  * gone. An optional drop timer closes and reopens the connection every configured number of
- * minutes. Every reconnect discards the current socket reference and opens a new one through
- * EnsureSocketOpened. Timer and receive callbacks run on thread-pool threads and share the _socket
- * field.
+ * minutes. Every reconnect closes the current socket and opens a new one through
+ * EnsureSocketOpened, one at a time. Timer and receive callbacks run on thread-pool threads and
+ * share the _socket field.
  */
 using System;
 using System.Net.Sockets;
@@ -20,6 +20,7 @@ namespace Service.Channels.Types
     System.Timers.Timer _dropTimer;
     private int _dropAfterMinutes = 0;
     private bool _closed = false;
+    private object _reconnectLock = new object();
 
     public TcpClient(Channel channel) : base(channel, "TCP client")
     {
@@ -33,8 +34,8 @@ namespace Service.Channels.Types
       }
       _reconnectTimer = new System.Timers.Timer(intv * 1000);
       _reconnectTimer.Elapsed += new System.Timers.ElapsedEventHandler(ReconnectTimer_Elapsed);
-      // Integer halving: 30 gives 15000 ms, and an odd value such as 31 also gives 15000 ms.
-      _checkSocket = new System.Timers.Timer(intv/2 * 1000);
+      // Half the interval: 30 gives 15000 ms, and 1 gives 500 ms.
+      _checkSocket = new System.Timers.Timer(intv * 1000 / 2);
       _checkSocket.Elapsed += new System.Timers.ElapsedEventHandler(checkSocket_Elapsed);
     }
 
@@ -148,11 +149,25 @@ namespace Service.Channels.Types
 
     private void Reconnect()
     {
-      if(_closed)
+      // One reconnect at a time: a path that comes while another one runs, or after it has
+      // connected, leaves the socket as it is.
+      if(!Monitor.TryEnter(_reconnectLock))
         return;
-      // Without clearing the reference, EnsureSocketOpened would keep the old unconnected socket.
-      _socket = null; //force to open a new socket
-      EnsureSocketOpened();
+      try
+      {
+        if(_closed || (_socket != null && _socket.Connected))
+          return;
+        // The old socket is closed; without clearing the reference, EnsureSocketOpened would keep
+        // it.
+        if(_socket != null)
+          _socket.Close();
+        _socket = null; //force to open a new socket
+        EnsureSocketOpened();
+      }
+      finally
+      {
+        Monitor.Exit(_reconnectLock);
+      }
     }
 
     private void ReconnectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -165,10 +180,10 @@ namespace Service.Channels.Types
     {
       if(_socket == null || !_socket.Connected)
       {
-        Reconnect();
-        // The check timer stops after one reconnect attempt; OpenSocket starts it again only when
+        // The check timer stops before the reconnect attempt; OpenSocket starts it again only when
         // a connect succeeds.
         _checkSocket.Stop();
+        Reconnect();
       }
     }
   }

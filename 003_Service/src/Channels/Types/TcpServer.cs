@@ -36,14 +36,28 @@ namespace Service.Channels.Types
         private void OnAccept(IAsyncResult result)
         {
             Socket listener = (Socket)result.AsyncState;
-            Socket handler = listener.EndAccept(result);
-            BeginListen(handler);
-            // Accept is re-armed after each connection so several clients can be served, each
-            // through its own handler socket.
-            listener.BeginAccept(new AsyncCallback(OnAccept), listener);
-            IPEndPoint ep = handler.RemoteEndPoint as IPEndPoint;
-            if (ep != null)
-                Log.Message(string.Format("Channel {0} as TCP server: accepted connection from {1}:{2}", _channel.Name, ep.Address, ep.Port));
+            try
+            {
+                Socket handler = listener.EndAccept(result);
+                BeginListen(handler);
+                // Accept is re-armed after each connection so several clients can be served, each
+                // through its own handler socket.
+                listener.BeginAccept(new AsyncCallback(OnAccept), listener);
+                IPEndPoint ep = handler.RemoteEndPoint as IPEndPoint;
+                if (ep != null)
+                    Log.Message(string.Format("Channel {0} as TCP server: accepted connection from {1}:{2}", _channel.Name, ep.Address, ep.Port));
+            }
+            catch (ObjectDisposedException)
+            {
+                // The channel closed its listener: accepting ends.
+            }
+            catch (Exception ex)
+            {
+                // A failed accept, such as a client that reset the connection, is logged and
+                // accepting goes on.
+                Log.Error(_channel.Name, ex);
+                listener.BeginAccept(new AsyncCallback(OnAccept), listener);
+            }
         }
     }
 }

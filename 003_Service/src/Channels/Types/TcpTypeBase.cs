@@ -58,6 +58,7 @@ namespace Service.Channels.Types
     {
       Log.Message(String.Format("Channel {0} as {1}: connection to {2} closed by remote host", _channel.Name, _channelType, RemoteEndPointName(socket)));
       // closed by remote
+      socket.Close();
     }
 
     protected String RemoteEndPointName(Socket socket)
@@ -77,11 +78,10 @@ namespace Service.Channels.Types
 
     protected override void CloseSocket(Socket socket)
     {
+      // A listening or never connected socket is closed too, so that its port is released.
       if(socket.Connected)
-      {
         socket.Shutdown(SocketShutdown.Both);
-        socket.Close();
-      }
+      socket.Close();
     }
 
     private class State

@@ -52,8 +52,8 @@ namespace Service.Channels.Types.Protocols
 
         /// <summary>
         /// The parser state and the partial payload persist between calls, so a frame may span
-        /// several Receive calls. ACK and NAK bytes are dropped in every state, and zero bytes
-        /// inside a frame are discarded.
+        /// several Receive calls. ACK and NAK bytes are dropped in every state but after ETX, where
+        /// the check byte is taken whatever its value, and zero bytes inside a frame are discarded.
         /// </summary>
         public override void Receive(byte[] data, int count)
         {
@@ -62,7 +62,7 @@ namespace Service.Channels.Types.Protocols
             for (int i = 0; i < count; i++)
             {
                 byte currentByte = data[i];
-                if (currentByte == Ack || currentByte == Nak)
+                if ((currentByte == Ack || currentByte == Nak) && _currentState != State.GotEtx)
                     Log.Message("Basic protocol handler: ignoring ACK/NAK byte");
                 else switch (_currentState)
                     {
