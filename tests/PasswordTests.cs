@@ -5,7 +5,7 @@ namespace Tests
 {
     public class PasswordTests
     {
-        static readonly string Exe = Programs.Exe("001_Password", "Password.exe");
+        static readonly string Exe = Programs.Exe("Password", "Password.exe");
 
         [Fact]
         public void WritesTheBase64OfTheUnquotedPassword()

@@ -32,7 +32,7 @@ namespace Tests
             Dir = Programs.TempDir();
             Files = Path.Combine(Dir, "Files");
             foreach (string file in new[] { "Service.exe", "NetFwTypeLib.dll" })
-                File.Copy(Programs.Exe("003_Service", file), Path.Combine(Dir, file));
+                File.Copy(Programs.Exe("Service", file), Path.Combine(Dir, file));
             var ini = new List<string> { "FilesPath=" + Files };
             ini.AddRange(settings);
             foreach (string setting in new[] { "ID=abc", "LogTo=File", "LogLevel=Everything" })

@@ -10,7 +10,7 @@ namespace Tests
     /// <summary>Trigger.exe and the service's answers on UDP port 60000.</summary>
     public class TriggerTests
     {
-        static readonly string Exe = Programs.Exe("004_Trigger", "Trigger.exe");
+        static readonly string Exe = Programs.Exe("Trigger", "Trigger.exe");
 
         static int Trigger(string id)
         {

@@ -12,7 +12,7 @@ namespace Tests
     /// </summary>
     public class WatchServiceTests
     {
-        static readonly string Exe = Programs.Exe("002_WatchService", "WatchService.exe");
+        static readonly string Exe = Programs.Exe("WatchService", "WatchService.exe");
         static readonly string LogFile = Path.Combine(Path.GetDirectoryName(Exe), "SatinLog.txt");
         readonly string _records = Programs.TempDir();
         readonly Dictionary<string, string> _env = new Dictionary<string, string>();
