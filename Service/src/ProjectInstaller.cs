@@ -228,7 +228,7 @@ namespace Service
         /// throws, the message is logged and the result of AdjustTokenPrivileges is returned as it
         /// stood. The token handle is closed in finally on every path.
         /// </summary>
-        Boolean GrandShutdownPrivilege()
+        Boolean GrantShutdownPrivilege()
         {
             Boolean bOK = false;
             TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES();
@@ -333,7 +333,7 @@ namespace Service
 
                 // Grant shutdown privilege, 
                 // This is required when using reboot option
-                GrandShutdownPrivilege();
+                GrantShutdownPrivilege();
 
                 // Copy the array into unmanaged memory
                 tmpPtrSAActions = Marshal.AllocHGlobal(NUM_ACTIONS * 8);

@@ -25,7 +25,7 @@ namespace Service
         /// </summary>
         private byte[] _data = new byte[2048];
         private bool _listening = true;
-        private FilesWatcher _outFilesWatcher;
+        private FilesWatcher _filesWatcher;
 
         public UdpBroadcastListener(WorkingThread worker)
         {
@@ -33,13 +33,13 @@ namespace Service
             _socket.Bind(new IPEndPoint(IPAddress.Any, 60000));
             // EnableBroadcast allows this socket to send to broadcast addresses.
             _socket.EnableBroadcast = true;
-            _outFilesWatcher = new FilesWatcher();
+            _filesWatcher = new FilesWatcher();
         }
 
         public void BeginListen()
         {
             _listening = true;
-            _outFilesWatcher.BeginWatch();
+            _filesWatcher.BeginWatch();
             EndPoint anyone = new IPEndPoint(IPAddress.Any, 0);
             _socket.BeginReceiveFrom(_data, 0, _data.Length, SocketFlags.None, ref anyone, OnIncoming, this);
         }
@@ -47,7 +47,7 @@ namespace Service
         public void EndListen()
         {
             _listening = false;
-            _outFilesWatcher.EndWatch();
+            _filesWatcher.EndWatch();
         }
 
         /// <summary>
@@ -143,8 +143,8 @@ namespace Service
             {
                 try
                 {
-                    _listener._outFilesWatcher.CheckForNewOutFiles();
-                    return _listener._outFilesWatcher.InFilesExist ? "NewFiles" : "NoNewFiles";
+                    _listener._filesWatcher.CheckForNewOutFiles();
+                    return _listener._filesWatcher.InFilesExist ? "NewFiles" : "NoNewFiles";
                 }
                 catch(Exception e)
                 {

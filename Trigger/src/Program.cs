@@ -56,7 +56,7 @@ namespace Trigger
 
                 // Parse response.
                 int serviceResponse;
-                if (!ParseReponse(id, buffer, out serviceResponse))
+                if (!ParseResponse(id, buffer, out serviceResponse))
                     return 7;
 
                 return serviceResponse;
@@ -67,7 +67,7 @@ namespace Trigger
             }
         }
 
-        static bool ParseReponse(string id, string buffer, out int serviceResponse)
+        static bool ParseResponse(string id, string buffer, out int serviceResponse)
         {
             // Confirm valid format.
             string[] parts = buffer.Split('|');

@@ -666,12 +666,12 @@ namespace WatchService
 
              IntPtr serviceHandle = OpenService(databaseHandle, serviceName, ServiceAccessRights.SERVICE_QUERY_STATUS | ServiceAccessRights.SERVICE_START | ServiceAccessRights.SERVICE_STOP );
             // One handle carrying query, start and stop rights covers both branches below.
-            int status;
+            int errorCode;
             if (serviceHandle == IntPtr.Zero)
             {
-                 status = GetLastError();
+                 errorCode = GetLastError();
                  CloseServiceHandle(databaseHandle);
-                 throw new Win32Exception(status);
+                 throw new Win32Exception(errorCode);
             }
 
             if (ServiceControlType == "Start")
@@ -682,10 +682,10 @@ namespace WatchService
                 IntPtr result = StartService((IntPtr)serviceHandle, 0, null);  // We can't pass an argument to the service.
                 if ((int)result == 0)
                 {
-                    status = GetLastError();
+                    errorCode = GetLastError();
                     CloseServiceHandle(serviceHandle);
                     CloseServiceHandle(databaseHandle);
-                    throw new Win32Exception(status);
+                    throw new Win32Exception(errorCode);
                 }
                 else
                 {
@@ -701,10 +701,10 @@ namespace WatchService
                 IntPtr result = ControlService((IntPtr)serviceHandle, ControlCodes.SERVICE_CONTROL_STOP, ref ssStatus);
                 if ((int)result == 0)
                 {
-                    status = GetLastError();
+                    errorCode = GetLastError();
                     CloseServiceHandle(serviceHandle);
                     CloseServiceHandle(databaseHandle);
-                    throw new Win32Exception(status);
+                    throw new Win32Exception(errorCode);
                 }
                 else
                 {

@@ -18,7 +18,7 @@ namespace Service.InFileCreation
   abstract class InFile : WorkingThread.ITask
   {
     private static string _inFilePrefix = "NextInFileNumber=";
-    private static string _inProgressFileNumber = "NextInProgressFileNumber=";
+    private static string _inProgressFilePrefix = "NextInProgressFileNumber=";
     private static string _lineNumberPrefix = "NextLineNumber=";
     /// <summary>
     /// Static initializers run in textual order, so the prefix strings above are already set when
@@ -67,10 +67,10 @@ namespace Service.InFileCreation
       try
       {
         String newData = string.Empty;
-        String inFilesFileName = GetSettingsFileName();
-        if(File.Exists(inFilesFileName))
+        String settingsFileName = GetSettingsFileName();
+        if(File.Exists(settingsFileName))
         {
-          String[] oldData = File.ReadAllLines(inFilesFileName);
+          String[] oldData = File.ReadAllLines(settingsFileName);
           foreach(String line in oldData)
           {
             // Rewrites the whole file, keeping every other line and putting this key last. For
@@ -81,7 +81,7 @@ namespace Service.InFileCreation
           }
         }
         newData = newData + prefix + number.ToString();
-        File.WriteAllText(inFilesFileName, newData);
+        File.WriteAllText(settingsFileName, newData);
       }
       catch (Exception ex)
       {
@@ -102,7 +102,7 @@ namespace Service.InFileCreation
 
     private static int ReadNextInProgressFileNumber()
     {
-      return ReadNextNumber(_inProgressFileNumber);
+      return ReadNextNumber(_inProgressFilePrefix);
     }
 
     private static void WriteNextLineNumber(int val)
@@ -117,7 +117,7 @@ namespace Service.InFileCreation
 
     private static void WriteNextInProgressNumber(int val)
     {
-      WriteNextNumber(_inProgressFileNumber, val);
+      WriteNextNumber(_inProgressFilePrefix, val);
     }
 
     private string GetFileName(string directory, ref int nextFileNumber)

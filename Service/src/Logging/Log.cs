@@ -60,10 +60,10 @@ namespace Service.Logging
         /// Important text goes through WriteMessage rather than WriteError, and it is written even
         /// when the level blocks ordinary messages.
         /// </summary>
-        public static void Important(string error)
+        public static void Important(string message)
         {
             if (_logImportant)
-                _instance.WriteMessage(error, DateTime.Now);
+                _instance.WriteMessage(message, DateTime.Now);
         }
 
         public static void Report(string report)

@@ -46,9 +46,9 @@ namespace Service.Channels.Types
 			_address = conf.Get("address", _address);
 			_port = conf.Get("port", _port);
 			_username = conf.Get("username", _username).Trim('"');
-			string str = conf.Get("password")?.Trim('"');
-			if (str != null)
-				_password = Encoding.UTF8.GetString(Convert.FromBase64String(str));
+			string password = conf.Get("password")?.Trim('"');
+			if (password != null)
+				_password = Encoding.UTF8.GetString(Convert.FromBase64String(password));
 
 			Log.Message(string.Format("Configuring channel {0} as FTP client\r\n" +
 					"     address={1}\r\n" +
@@ -286,17 +286,17 @@ namespace Service.Channels.Types
 		private void OnSuccess(FtpWebResponse response)
 		{
 			int counter = 0;
-			using (Stream inf = File.Open(_file, FileMode.Create))
+			using (Stream localFile = File.Open(_file, FileMode.Create))
 			{
 				using (Stream serverFile = response.GetResponseStream())
 				{
-					inf.Position = 0;
+					localFile.Position = 0;
 					while (true)
 					{
 						int read = serverFile.ReadByte();
 						if (read < 0)
 							break;
-						inf.WriteByte((byte)read);
+						localFile.WriteByte((byte)read);
 						counter++;
 					}
 				}

@@ -123,10 +123,10 @@ namespace Service.Channels.Types
       {
         // Resolves on each access and uses only the first address returned; a non-numeric port
         // makes int.Parse throw a FormatException.
-        IPAddress[] _ipAddresses = Dns.GetHostAddresses(_address);
-        if(_ipAddresses.Length == 0)
+        IPAddress[] ipAddresses = Dns.GetHostAddresses(_address);
+        if(ipAddresses.Length == 0)
           throw new Exception("Host name " + _address + " could not be resolved");
-        return new IPEndPoint(_ipAddresses[0], int.Parse(_port));
+        return new IPEndPoint(ipAddresses[0], int.Parse(_port));
       }
     }
 
