@@ -21,9 +21,8 @@ namespace Password
         return;
       }
 
-      Encoding encodingUTF8 = Encoding.UTF8;
       String password = args[0];
-      byte[] passwordBytes = encodingUTF8.GetBytes(password.Trim(new[] { '\"' }));
+      byte[] passwordBytes = Encoding.UTF8.GetBytes(password.Trim(new[] { '\"' }));
       String base64EncodedPassword = Convert.ToBase64String(passwordBytes);
       File.WriteAllText(args[1], base64EncodedPassword);
     }

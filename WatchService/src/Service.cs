@@ -92,7 +92,7 @@ namespace WatchService
         }
 
         // Console Mode 
-        public void Stop()
+        public new void Stop()
         {
             KeepGoing = false;
         }

@@ -429,7 +429,7 @@ namespace WatchService
             // Every argument except startupType is null, zero or NO_CHANGE, so only the start type
             // is rewritten; passing SERVICE_DISABLED, for example, keeps the binary path, account
             // and display name.
-            int configresult = ChangeServiceConfig(serviceHandle, ServiceType.SERVICE_NO_CHANGE, startupType, ServiceErrorControl.SERVICE_NO_CHANGE, null, null, (IntPtr)0, null, null, null, null);
+            int configresult = ChangeServiceConfig(serviceHandle, ServiceType.SERVICE_NO_CHANGE, startupType, ServiceErrorControl.SERVICE_NO_CHANGE, null, null, IntPtr.Zero, null, null, null, null);
             int errorCode;
             if (configresult == 0)
             {
@@ -679,7 +679,7 @@ namespace WatchService
                 // StartService does not wait for the service to report Running; a service that is
                 // already running makes the call fail, and that arrives as an exception like any
                 // other error.
-                IntPtr result = StartService((IntPtr)serviceHandle, 0, null);  // We can't pass an argument to the service.
+                IntPtr result = StartService(serviceHandle, 0, null);  // We can't pass an argument to the service.
                 if ((int)result == 0)
                 {
                     errorCode = GetLastError();
@@ -698,7 +698,7 @@ namespace WatchService
                 SERVICE_STATUS ssStatus = new SERVICE_STATUS();
                 // The stop request is sent and the call returns; the service may still be stopping
                 // afterwards, which is why uninstallService pauses after calling this.
-                IntPtr result = ControlService((IntPtr)serviceHandle, ControlCodes.SERVICE_CONTROL_STOP, ref ssStatus);
+                IntPtr result = ControlService(serviceHandle, ControlCodes.SERVICE_CONTROL_STOP, ref ssStatus);
                 if ((int)result == 0)
                 {
                     errorCode = GetLastError();
@@ -732,7 +732,7 @@ namespace WatchService
             }
 
             // No account name or password is given, so the service runs as LocalSystem.
-            IntPtr serviceHandle = CreateService((IntPtr)databaseHandle, serviceName, serviceName,
+            IntPtr serviceHandle = CreateService(databaseHandle, serviceName, serviceName,
                                                 ServiceAccessRights.SERVICE_ALL_ACCESS,
                                                 ServiceType.SERVICE_WIN32_OWN_PROCESS, ServiceStartupType.SERVICE_AUTO_START,
                                                 ServiceErrorControl.SERVICE_ERROR_NORMAL, path,
@@ -774,7 +774,7 @@ namespace WatchService
 
             SERVICE_DESCRIPTION sd;
             // Open the Service manager ..
-            IntPtr databaseHandle = OpenSCManager(null, null, (ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS));
+            IntPtr databaseHandle = OpenSCManager(null, null, ServiceControlAccessRights.SC_MANAGER_ALL_ACCESS);
             if (databaseHandle == IntPtr.Zero)
             {
                 throw new Win32Exception(GetLastError());
@@ -794,7 +794,7 @@ namespace WatchService
             // A false result does not throw, so installService goes on to start the service even
             // when the description was not applied.
             if (!ChangeServiceConfig2A(
-                    (IntPtr)serviceHandle,                 // handle to service
+                    serviceHandle,                         // handle to service
                     InfoLevel.SERVICE_CONFIG_DESCRIPTION,  // change: description
                     ref sd))                   // new description
             {
@@ -822,7 +822,7 @@ namespace WatchService
             {
                 ServiceControl(serviceName, "Stop");
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
             // The pause gives the stop request time to take effect, since ControlService returns
             // without waiting for the service to finish stopping.
@@ -845,7 +845,7 @@ namespace WatchService
 
             // Deletion completes once the service has stopped and its open handles are closed; a
             // refused deletion is thrown like the errors above.
-            bool isDel = DeleteService((IntPtr)serviceHandle);
+            bool isDel = DeleteService(serviceHandle);
             errorCode = isDel ? 0 : GetLastError();
             CloseServiceHandle(serviceHandle);
             CloseServiceHandle(databaseHandle);

@@ -48,7 +48,7 @@ namespace Service.Logging
         }
         public static void Error(string error)
         {
-            Error((string)null, error);
+            Error(null, error);
         }
         public static void Error(string channel, string error)
         {

@@ -89,8 +89,7 @@ namespace Service.Logging
 				DateTime now = DateTime.Now;
 				foreach (string error in errors)
 				{
-					string err = error;
-					WriteError(null, err, now);
+					WriteError(null, error, now);
 				}
 			}
 		}

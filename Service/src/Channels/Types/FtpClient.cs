@@ -218,7 +218,7 @@ namespace Service.Channels.Types
 				_thread.Sleep(600000);
 			}
 			else
-				new global::Service.InFileCreation.Error(_channelName, "FTP send failed | error = " + error);
+				new Error(_channelName, "FTP send failed | error = " + error);
 		}
 	}
 
@@ -316,7 +316,7 @@ namespace Service.Channels.Types
 				_thread.Sleep(600000);
 			}
 			else
-				new global::Service.InFileCreation.Error(_channelName, "FTP receive failed | error = " + error);
+				new Error(_channelName, "FTP receive failed | error = " + error);
 		}
 	}
 }

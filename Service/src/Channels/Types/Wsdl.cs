@@ -35,8 +35,7 @@ namespace Service.Channels.Types
 
         public ConfigParams GetCurrentConfig()
         {
-            ConfigParams conf = new ConfigParams();
-            return conf;
+            return new ConfigParams();
         }
 
         public void FileReceive(string local, string remote)
