@@ -53,7 +53,7 @@ namespace Service
         }
         public string[] GetInFiles()
         {
-            string[] res = Directory.GetFiles(_inDirectory, "in*");
+            string[] res = Directory.GetFiles(_inDirectory, InFilesTemplate);
             Array.Sort(res); // alphabetically
             return res;
         }

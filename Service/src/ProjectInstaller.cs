@@ -184,7 +184,7 @@ namespace Service
             try
             {
                 EventSourceCreationData e = new EventSourceCreationData(null, null);
-                e.Source = "Satin Interface";
+                e.Source = ServiceName;
                 e.LogName = "Application";
 
                 if (!EventLog.SourceExists(e.Source)) EventLog.CreateEventSource(e);
@@ -198,8 +198,9 @@ namespace Service
         }
 
         /// <summary>
-        /// Shared by the service installer, the reboot message and the OpenService lookup, so the
-        /// name that is registered and the name that is reconfigured are always the same.
+        /// Shared by the event source, the service installer, the reboot message and the OpenService
+        /// lookup, so the name that is registered and the name that is reconfigured are always the
+        /// same.
         /// </summary>
         public static string ServiceName => "Satin Interface";
         /// <summary>

@@ -22,7 +22,7 @@ namespace Service.Logging
 
 		public LogInSeparateThread()
 		{
-			// configurure targets
+			// configure targets
 			ConfigureTargets();
 		}
 
